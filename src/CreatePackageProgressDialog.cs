@@ -100,6 +100,7 @@ namespace TELTATRO.FilePackageKit {
             // The task has ended, so the cancel button becomes a close button and both progress
             // bars are cleared before the result is logged.
             MakeCancelButtonCloseButton();
+            mSaveLog.Enabled = true;
             SetProgress(0, 0);
             SetProgress2(0, 0);
 

@@ -228,11 +228,8 @@ namespace TELTATRO.FilePackageKit
             // to date, so AutoReload never tries to load a missing file.
             if (this.mSourceUrl == null) return true;
             if (!this.mSourceUrl.DoesFileExist()) return true;
-            // The write times are compared through their string form, so changes finer than the
-            // string's precision are not detected. A file touched twice within the same second
-            // still counts as up to date.
             return (Url.GetLastWriteTime(
-                this.mSourceUrl.ToFileSystemPath()).ToString() == this.mLoadTime.ToString());
+                this.mSourceUrl.ToFileSystemPath()) == this.mLoadTime);
         }
 
         public void Load(
@@ -397,8 +394,9 @@ namespace TELTATRO.FilePackageKit
                     if (part.ContentType.StartsWith("application/vnd"))
                     {
                         // Skipped parts still advance the progress, so the bar reaches the counted
-                        // total.
+                        // total, and count toward the batch, since ContinueUnpack skips by position.
                         ExecContext.IncProgress2(1); // for app packages...
+                        ++index;
                         continue;
                     }
                 }
@@ -410,11 +408,9 @@ namespace TELTATRO.FilePackageKit
                 ExecContext.IncProgress2(1);
 
                 ++index;
-                // After 5000 extracted parts the rest is handed to ContinueUnpack, which closes
-                // and reopens the package before going on. Skipped vnd parts do not count toward
-                // the 5000 here, yet ContinueUnpack skips by position. So when vnd parts came
-                // before the cut, some parts can be extracted twice and others passed over.
-                if (index == 5000)
+                // After 5000 parts the rest is handed to ContinueUnpack, which closes and reopens
+                // the package before going on at that position.
+                if (index >= 5000)
                 {
                     ContinueUnpack(folder, skipVnd, index);
                     break;
@@ -451,6 +447,7 @@ namespace TELTATRO.FilePackageKit
                     if (part.ContentType.StartsWith("application/vnd"))
                     {
                         ExecContext.IncProgress2(1); // for app packages...
+                        ++index;
                         continue;
                     }
                 }
@@ -464,7 +461,7 @@ namespace TELTATRO.FilePackageKit
                 ++index;
                 // Each recursion handles up to 5000 more parts. For example, starting at 5000 it
                 // stops at 10000 and recurses with 10000. Each batch adds one stack frame.
-                if (index == stopper)
+                if (index >= stopper)
                 {
                     ContinueUnpack(folder, skipVnd, index);
                     break;
@@ -522,9 +519,9 @@ namespace TELTATRO.FilePackageKit
         {
             using (MemoryStream mem = new MemoryStream())
             {
-                // Disposing the writer flushes it with the given encoding. The buffer size of 1024
-                // only affects buffering.
-                using (StreamWriter sw = new StreamWriter(mem, encoding, 1024))
+                // Disposing the writer flushes it with the given encoding and leaves mem open. The
+                // buffer size of 1024 only affects buffering.
+                using (StreamWriter sw = new StreamWriter(mem, encoding, 1024, true))
                 {
                     sw.Write(text);
                 }
@@ -893,12 +890,12 @@ namespace TELTATRO.FilePackageKit
                     out IUrl zipfolder);
             }
 
-            // The source is always read from its start, whatever its current position. The part is
-            // opened with FileMode.Open, so it must already exist, and it is not truncated first:
-            // content shorter than before leaves the old tail in place.
+            // The source is always read from its start, whatever its current position. The part
+            // must already exist; FileMode.Create truncates it, so the new content replaces all of
+            // the old.
             from.Position = 0;
 
-            using (System.IO.Stream to = this.GetStream(url, FileMode.Open, FileAccess.ReadWrite))
+            using (System.IO.Stream to = this.GetStream(url, FileMode.Create, FileAccess.ReadWrite))
             {
                 FileSystem.Shared.CopyToStream(from, to);
                 this.mChangeTimeMap[rel] = System.DateTime.Now;
@@ -956,13 +953,14 @@ namespace TELTATRO.FilePackageKit
         public MemoryStream MapFile(
             IUrl file)
         {
-            // The returned stream holds a full copy of the file and is left positioned at its end.
-            // Callers must rewind it before reading and must dispose it.
+            // The returned stream holds a full copy of the file and is rewound to its start.
+            // Callers must dispose it.
             MemoryStream re = new MemoryStream();
             using (var fileStream = this.GetStream(file))
             {
                 FileSystem.Shared.CopyToStream(fileStream, re);
             }
+            re.Position = 0;
             return re;
         }
 

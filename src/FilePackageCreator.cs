@@ -298,6 +298,13 @@ namespace TELTATRO.FilePackageKit
 				
 				this.ExecContext.IncProgress(1);
 			}
+
+			// with no folder beside it, the document is packaged alone
+			if (count == 0 && PackageExtension != "arp")
+			{
+				this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), SourceUrl.Name);
+				mPackage.AddFile(SourceUrl);
+			}
 			
 			this.ExecContext.LogStandard(S.Get(47, "Closing package {0}..."), mTargetUrl.Name);
 			mPackage.Close();

@@ -30,6 +30,15 @@ namespace TELTATRO.FilePackageKit
         /// </summary>
         private static FilePackageManager smShared = new FilePackageManager();
 
+        /// <summary>
+        /// Urls inside an open package, such as its info document's, are read and written through
+        /// the shared instance.
+        /// </summary>
+        static FilePackageManager()
+        {
+            FileSystem.PackageManager = smShared;
+        }
+
         #region Package Management
         public FilePackageManager()
         {

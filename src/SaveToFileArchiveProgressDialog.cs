@@ -128,6 +128,7 @@ namespace TELTATRO.FilePackageKit {
             // The background task has ended, so the cancel button turns into a close button and
             // both progress bars are cleared before the outcome is logged.
             MakeCancelButtonCloseButton();
+            mSaveLog.Enabled = true;
             SetProgress(0, 0);
             SetProgress2(0, 0);
 

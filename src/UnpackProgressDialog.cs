@@ -59,6 +59,7 @@ namespace TELTATRO.FilePackageKit{
 		/// </summary>
 		protected override void OnBackgroundThreadFinished(EventArgs e){
 			MakeCancelButtonCloseButton();
+			mSaveLog.Enabled = true;
 			SetProgress(0,0);
 			SetProgress2(0,0);
 
