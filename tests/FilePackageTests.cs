@@ -8,15 +8,9 @@ using Xunit;
 
 namespace TELTATRO.FilePackageKit.Tests
 {
-    public class FilePackageTests : IDisposable
+    public class FilePackageTests : FolderTests
     {
-        private readonly Folder mDir = new Folder();
         private readonly IFilePackageManager mManager = FilePackageManager.GetShared();
-
-        public void Dispose()
-        {
-            this.mDir.Dispose();
-        }
 
         private FilePackage Create(String name)
         {

@@ -43,6 +43,19 @@ namespace TELTATRO.FilePackageKit.Tests
     }
 
     /// <summary>
+    /// Tests that each get a new folder.
+    /// </summary>
+    public abstract class FolderTests : IDisposable
+    {
+        protected readonly Folder mDir = new Folder();
+
+        public void Dispose()
+        {
+            this.mDir.Dispose();
+        }
+    }
+
+    /// <summary>
     /// A context that keeps its log lines and progress, for a test to read.
     /// </summary>
     public class CountingContext : ExecContext
@@ -62,6 +75,124 @@ namespace TELTATRO.FilePackageKit.Tests
         public override void LogStandard(String format, params Object[] args)
         {
             this.Lines.Add(String.Format(format, args));
+        }
+    }
+}
+
+namespace TELTATRO.FilePackageKit.Tests
+{
+    using System.Linq;
+    using System.Windows.Forms;
+    using Xunit;
+
+    /// <summary>
+    /// Answers the windows that a call brings up, as a user would: a timer hands the newest open
+    /// window to each step in turn; a step gives back what to do with it, or null to wait.
+    /// </summary>
+    public static class User
+    {
+        public static T Drive<T>(Func<T> call, params Func<Form, Action>[] steps)
+        {
+            int next = 0;
+            DateTime end = DateTime.Now.AddMinutes(1);
+            using (Timer timer = new Timer())
+            {
+                timer.Interval = 100;
+                timer.Tick += delegate
+                {
+                    FormCollection forms = Application.OpenForms;
+                    if (DateTime.Now > end && forms.Count > 0)
+                        forms[forms.Count - 1].Close();
+                    Action action = next < steps.Length && forms.Count > 0 ? steps[next](forms[forms.Count - 1]) : null;
+                    if (action != null)
+                    {
+                        // later, from the window's own loop: a window that the action opens
+                        // must not keep the timer in this handler
+                        next++;
+                        forms[forms.Count - 1].BeginInvoke(action);
+                    }
+                };
+                timer.Start();
+                T result = call();
+                Assert.Equal(steps.Length, next);
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// Clicks the enabled button of that name or text, once the window is a T.
+        /// </summary>
+        public static Func<Form, Action> Click<T>(String button) where T : Form
+        {
+            return form => !(form is T) ? null : Button(form, button) is Button b && b.Enabled ? b.PerformClick : null;
+        }
+
+        /// <summary>
+        /// Answers a message box with that button.
+        /// </summary>
+        public static Func<Form, Action> Answer(String button)
+        {
+            return form => form is TELTATRO.AppKit.Dialog ? null : Button(form, button) is Button b ? b.PerformClick : null;
+        }
+
+        public static Control Button(Form form, String nameOrText)
+        {
+            return form.Controls.Find(nameOrText, true).FirstOrDefault()
+                ?? Descendants(form).FirstOrDefault(c => c is Button && c.Text.Replace("&", "") == nameOrText);
+        }
+
+        private static IEnumerable<Control> Descendants(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (Control d in Descendants(c))
+                    yield return d;
+            }
+        }
+
+        /// <summary>
+        /// The lines of a progress dialog's log page.
+        /// </summary>
+        public static String[] Log(Form form, String page)
+        {
+            TabControl log = (TabControl)form.Controls.Find("mOutputBox", true)[0];
+            return ((ListBox)log.TabPages[page].Controls[0]).Items.Cast<String>().ToArray();
+        }
+    }
+}
+
+namespace TELTATRO.FilePackageKit.Tests
+{
+    using TELTATRO.AppKit;
+
+    /// <summary>
+    /// The calling application's part in a test: an editor whose document is one file.
+    /// </summary>
+    public class TestEditor : Editor
+    {
+        public IUrl Document;
+        public IUrl Opened;
+        public ExecContext SavedWith;
+
+        public override Editor RootEditor
+        {
+            get { return this; }
+        }
+
+        public override void SaveToFileArchive(IUrl url, PropertyBag bag)
+        {
+            this.SavedWith = this.ExecContext;
+            FilePackage package = new FilePackage();
+            package.Create(url);
+            package.AddFile(new Url(this.Document.Name), File.ReadAllBytes(this.Document.ToFileSystemPath()));
+            this.ExecContext.LogStandard("Saved {0}", url.Name);
+            package.Close();
+        }
+
+        public override void OpenContainedEditor(IUrl url)
+        {
+            this.Opened = url;
         }
     }
 }

@@ -77,32 +77,33 @@ namespace TELTATRO.CoreKit
 
         public UrlList CollectFolders(IUrl folder, String pattern, FileTreeOperation operation)
         {
-            UrlList re = new UrlList();
-            SearchOption depth = operation == FileTreeOperation.Level0 ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories;
-            List<String> paths = new List<String>(Directory.GetDirectories(folder.ToFileSystemPath(), "*", depth));
-            paths.Sort(StringComparer.Ordinal);
-            foreach (String path in paths)
-            {
-                if (this.mExecContext != null)
-                    this.mExecContext.ThrowOnAborted();
-                if (this.Matches(Path.GetFileName(path), pattern))
-                    re.Add(new Url(path + "/"));
-            }
-            return re;
+            return this.Collect(Directory.GetDirectories(folder.ToFileSystemPath(), "*", Depth(operation)), pattern, "/");
         }
 
         public UrlList CollectFiles(IUrl folder, String pattern, FileTreeOperation operation)
         {
+            return this.Collect(Directory.GetFiles(folder.ToFileSystemPath(), "*", Depth(operation)), pattern, "");
+        }
+
+        private static SearchOption Depth(FileTreeOperation operation)
+        {
+            return operation == FileTreeOperation.Level0 ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories;
+        }
+
+        /// <summary>
+        /// The paths whose names match the pattern and no exclude filter, in order, as urls (a
+        /// folder's ending with suffix "/").
+        /// </summary>
+        private UrlList Collect(String[] paths, String pattern, String suffix)
+        {
             UrlList re = new UrlList();
-            SearchOption depth = operation == FileTreeOperation.Level0 ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories;
-            List<String> paths = new List<String>(Directory.GetFiles(folder.ToFileSystemPath(), "*", depth));
-            paths.Sort(StringComparer.Ordinal);
+            Array.Sort(paths, StringComparer.Ordinal);
             foreach (String path in paths)
             {
                 if (this.mExecContext != null)
                     this.mExecContext.ThrowOnAborted();
                 if (this.Matches(Path.GetFileName(path), pattern))
-                    re.Add(new Url(path));
+                    re.Add(new Url(path + suffix));
             }
             return re;
         }

@@ -91,7 +91,7 @@ namespace TELTATRO.CoreKit
                 return;
             }
             this.mScheme = b.mScheme;
-            this.mPath = b.FolderPath + r.mPath;
+            this.mPath = new Url(b.FolderPath + r.mPath).mPath;
             this.mPackagePath = b.IsFolder ? b.mPackagePath : b.mPath;
         }
 
