@@ -105,6 +105,20 @@ namespace TELTATRO.FilePackageKit.Tests
         }
 
         [Fact]
+        public void CreateDialogRefusesARelativePathAndAsksBeforeReplacing()
+        {
+            FilePackageCreator creator = this.Creator("g/doc.htm");
+            IUrl target = this.mDir.Write("g.fpk", "old");
+            Func<String, Func<System.Windows.Forms.Form, Action>> type = text =>
+                f => f is CreatePackageDialog ? (Action)(() => f.Controls.Find("mTarget", true)[0].Text = text) : null;
+            Assert.True(User.Drive(() => creator.RunDialog(null),
+                type("relative.fpk"), User.Click<CreatePackageDialog>("mOK"), User.Answer("OK"),
+                type(target.ToFileSystemPath()), User.Click<CreatePackageDialog>("mOK"), User.Answer("No"),
+                User.Click<CreatePackageDialog>("mOK"), User.Answer("Yes")));
+            Assert.Equal(new String[] { "/doc.htm" }, Parts(target));
+        }
+
+        [Fact]
         public void FailedPackingKeepsTheProgressDialogOpenAndCloseCancels()
         {
             FilePackageCreator creator = this.Creator("e/doc.htm");

@@ -57,7 +57,11 @@ namespace TELTATRO.FilePackageKit.Tests
             Assert.True(File.Exists(this.mDir.Path("projects/site/moved.png")));
             Assert.False(File.Exists(this.mDir.Path("projects/site/my images/a b.png")));
 
-            Assert.False(User.Drive(() => this.Unpacker().RunDialog(editor), User.Click<UnpackDialog>("mCancel")));
+            String restored = null;
+            Assert.False(User.Drive(() => this.Unpacker().RunDialog(editor),
+                f => f is UnpackDialog ? (Action)(() => restored = f.Controls.Find("mTarget", true)[0].Text) : null,
+                User.Click<UnpackDialog>("mCancel")));
+            Assert.Equal(this.mDir.Path("projects"), restored);
         }
 
         [Fact]
