@@ -271,7 +271,7 @@ namespace TELTATRO.CoreKit
             Url f = folder == null ? null : folder.ToUrl();
             if (f == null || this.IsRelative || f.IsRelative || !f.IsPrefixOf(this))
                 return this.ToUrl();
-            return new Url(this.mPath.Substring(f.FolderPath.Length));
+            return new Url(this.mPath.Length > f.FolderPath.Length ? this.mPath.Substring(f.FolderPath.Length) : "");
         }
 
         public Boolean IsPrefixOf(IUrl url)
