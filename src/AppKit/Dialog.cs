@@ -132,7 +132,7 @@ namespace TELTATRO.AppKit
         {
             foreach (Control c in this.Controls.Find("mOK", true))
                 c.Text = SharedStrings.DialogOK;
-            foreach (Control c in this.Controls.Find("mCancel", true))
+            foreach (Control c in this.CancelButtons)
                 c.Text = SharedStrings.DialogCancel;
         }
 
@@ -145,7 +145,7 @@ namespace TELTATRO.AppKit
         {
             base.OnLoad(e);
             // The buttons close the dialog through OnControlClicked, not by themselves.
-            foreach (Control c in this.Controls.Find("mCancel", true))
+            foreach (Control c in this.CancelButtons)
                 ((Button)c).DialogResult = DialogResult.None;
             this.HookControls(this.Controls);
             this.OnDialogInit(e);
@@ -164,7 +164,7 @@ namespace TELTATRO.AppKit
             if (this.mTaskRunning)
             {
                 e.Cancel = true;
-                this.OnControlClicked(this.Controls.Find("mCancel", true)[0]);
+                this.OnControlClicked(this.CancelButtons[0]);
             }
             base.OnFormClosing(e);
         }
@@ -214,10 +214,10 @@ namespace TELTATRO.AppKit
         /// </summary>
         protected virtual void OnDialogInit(EventArgs e)
         {
-            foreach (KeyValuePair<Control, Dictionary<String, Object>> pair in this.mControlProperties)
+            if (!this.PreviewMode)
             {
-                if (!this.PreviewMode && pair.Value.ContainsKey("savevalue") && Value.GetBooleanValue(pair.Value["savevalue"], false))
-                    pair.Key.Text = this.Registry.GetString(pair.Key.Name, pair.Key.Text);
+                foreach (Control c in this.SavedControls)
+                    c.Text = this.Registry.GetString(c.Name, c.Text);
             }
         }
 
@@ -274,11 +274,8 @@ namespace TELTATRO.AppKit
         /// </summary>
         protected virtual void OnValidateInput(CancelEventArgs e)
         {
-            foreach (KeyValuePair<Control, Dictionary<String, Object>> pair in this.mControlProperties)
-            {
-                if (pair.Value.ContainsKey("savevalue") && Value.GetBooleanValue(pair.Value["savevalue"], false))
-                    this.Registry.Set(pair.Key.Name, pair.Key.Text);
-            }
+            foreach (Control c in this.SavedControls)
+                this.Registry.Set(c.Name, c.Text);
         }
 
         /// <summary>
@@ -304,6 +301,30 @@ namespace TELTATRO.AppKit
         #endregion
 
         #region controls
+        /// <summary>
+        /// The controls whose value is stored (control property "savevalue").
+        /// </summary>
+        private IEnumerable<Control> SavedControls
+        {
+            get
+            {
+                foreach (KeyValuePair<Control, Dictionary<String, Object>> pair in this.mControlProperties)
+                {
+                    Object save;
+                    if (pair.Value.TryGetValue("savevalue", out save) && Value.GetBooleanValue(save, false))
+                        yield return pair.Key;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The button named mCancel, where the dialog has one.
+        /// </summary>
+        private Control[] CancelButtons
+        {
+            get { return this.Controls.Find("mCancel", true); }
+        }
+
         public void SetControlProperty(Control c, String name, Object value)
         {
             if (!this.mControlProperties.ContainsKey(c))
@@ -337,13 +358,13 @@ namespace TELTATRO.AppKit
 
         public void MakeCancelButtonCloseButton()
         {
-            foreach (Control c in this.Controls.Find("mCancel", true))
+            foreach (Control c in this.CancelButtons)
                 c.Text = SharedStrings.DialogClose;
         }
 
         public void EnableCancelButton(Boolean enable)
         {
-            foreach (Control c in this.Controls.Find("mCancel", true))
+            foreach (Control c in this.CancelButtons)
                 c.Enabled = enable;
         }
 

@@ -59,20 +59,9 @@ namespace TELTATRO.CoreKit
             this.mExcludeFilter2 = StringHelpers.GetRegexListFromWildcards(wildcards);
         }
 
-        private Boolean IsExcluded(String name)
+        private static Boolean AnyMatches(List<Regex> regs, String name)
         {
-            foreach (List<Regex> filter in new List<Regex>[] { this.mExcludeFilter, this.mExcludeFilter2 })
-            {
-                if (filter != null && filter.Exists(r => r.IsMatch(name)))
-                    return true;
-            }
-            return false;
-        }
-
-        private Boolean Matches(String name, String pattern)
-        {
-            List<Regex> regs = StringHelpers.GetRegexListFromWildcards(pattern);
-            return (regs == null || regs.Exists(r => r.IsMatch(name))) && !this.IsExcluded(name);
+            return regs != null && regs.Exists(r => r.IsMatch(name));
         }
 
         public UrlList CollectFolders(IUrl folder, String pattern, FileTreeOperation operation)
@@ -97,12 +86,14 @@ namespace TELTATRO.CoreKit
         private UrlList Collect(String[] paths, String pattern, String suffix)
         {
             UrlList re = new UrlList();
+            List<Regex> regs = StringHelpers.GetRegexListFromWildcards(pattern);
             Array.Sort(paths, StringComparer.Ordinal);
             foreach (String path in paths)
             {
                 if (this.mExecContext != null)
                     this.mExecContext.ThrowOnAborted();
-                if (this.Matches(Path.GetFileName(path), pattern))
+                String name = Path.GetFileName(path);
+                if ((regs == null || AnyMatches(regs, name)) && !AnyMatches(this.mExcludeFilter, name) && !AnyMatches(this.mExcludeFilter2, name))
                     re.Add(new Url(path + suffix));
             }
             return re;
