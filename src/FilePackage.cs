@@ -1162,6 +1162,7 @@ namespace TELTATRO.FilePackageKit
                         FileSystem.Shared.DeleteFile(s);
                     }
                 }
+                FileSystem.Shared.CreateDirectory(s.ToFolder());
                 using (Stream pstream = part.GetStream())
                 {
                     FileSystem.Shared.WriteToDisk(pstream, s);

@@ -201,10 +201,12 @@ namespace TELTATRO.FilePackageKit.Tests
             FilePackage p = this.Create("j.fpk");
             p.AddFile(new Url("_Root.htm"), "root");
             p.AddFile(new Url("img/a.png"), "new");
+            p.AddFile(new Url("a/b/two.txt"), "two");
             this.mDir.Write("out/img/a.png", "old");
             p.ExtractTo(this.mDir.Url("out/main.htm"), DeleteOldAction.Skip);
             Assert.Equal("root", File.ReadAllText(this.mDir.Path("out/main.htm")));
             Assert.Equal("old", File.ReadAllText(this.mDir.Path("out/img/a.png")));
+            Assert.Equal("two", File.ReadAllText(this.mDir.Path("out/a/b/two.txt")));
             p.ExtractTo(this.mDir.Url("out/main.htm"), DeleteOldAction.Overwrite);
             Assert.Equal("new", File.ReadAllText(this.mDir.Path("out/img/a.png")));
             p.Close();
