@@ -52,30 +52,11 @@ namespace TELTATRO.CoreKit
     public static class Value
     {
         /// <summary>
-        /// A boolean, or text or a number that stands for one; otherwise defaultValue.
+        /// The value where it is a boolean; otherwise defaultValue.
         /// </summary>
         public static Boolean GetBooleanValue(Object value, Boolean defaultValue)
         {
-            if (value is Boolean)
-                return (Boolean)value;
-            String s = value as String;
-            if (s != null)
-            {
-                s = s.Trim().ToLowerInvariant();
-                if (s == "true" || s == "yes" || s == "1")
-                    return true;
-                if (s == "false" || s == "no" || s == "0")
-                    return false;
-                return defaultValue;
-            }
-            try
-            {
-                return value == null ? defaultValue : Convert.ToBoolean(value);
-            }
-            catch (Exception)
-            {
-                return defaultValue;
-            }
+            return value is Boolean ? (Boolean)value : defaultValue;
         }
     }
 }

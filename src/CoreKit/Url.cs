@@ -281,8 +281,8 @@ namespace TELTATRO.CoreKit
         }
 
         /// <summary>
-        /// Makes a relative url (or a part name) a url in baseFolder, or in the first of
-        /// searchFolders that holds it; the empty url becomes the document itself.
+        /// Makes a relative url (or a part name) a url in baseFolder; the empty url becomes the
+        /// document itself.
         /// </summary>
         public void Resolve(IUrl baseFolder, IUrl document, UrlList searchFolders)
         {
@@ -293,20 +293,7 @@ namespace TELTATRO.CoreKit
             }
             if (this.mScheme != "")
                 return;
-            Url re = baseFolder.AddFile(this.mPath).ToUrl();
-            if (searchFolders != null && !re.DoesFileExist())
-            {
-                foreach (Url folder in searchFolders)
-                {
-                    Url candidate = folder.AddFile(this.mPath).ToUrl();
-                    if (candidate.DoesFileExist())
-                    {
-                        re = candidate;
-                        break;
-                    }
-                }
-            }
-            this.CopyFrom(re);
+            this.CopyFrom(baseFolder.AddFile(this.mPath).ToUrl());
         }
         #endregion
 
