@@ -213,6 +213,17 @@ namespace TELTATRO.FilePackageKit.Tests
         }
 
         [Fact]
+        public void WindowsDrivePathIsFullAndPartNamesResolveInsideIt()
+        {
+            IUrl folder = new Url(@"C:\proj\");
+            Assert.False(new Url(@"C:\proj\Guide.fpk").IsRelative);
+            Assert.Equal("Content/a.htm", new Url(@"C:\proj\img\..\Content\a.htm").ToRelative(folder).ToString());
+            Url part = new Url("/docs/a.txt");
+            part.Resolve(folder, new Url(@"C:\proj\main.htm"), null);
+            Assert.Equal("C:/proj/docs/a.txt", part.ToString());
+        }
+
+        [Fact]
         public void UnpackWritesEachDataPartButNoRelationshipPart()
         {
             FilePackage p = this.Create("k.fpk");

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -47,6 +48,8 @@ namespace TELTATRO.CoreKit
     public class Url : IUrl
     {
         private static readonly Regex smSchemePattern = new Regex("^([A-Za-z][A-Za-z0-9+.-]+):(.*)$");
+        // The root of an absolute path, on every machine: "//" of a network share, "/", or a drive.
+        private static readonly Regex smRootPattern = new Regex("^(//|/|[A-Za-z]:/)");
 
         private String mScheme = "";
         private String mPath = "";
@@ -69,10 +72,22 @@ namespace TELTATRO.CoreKit
                     s = Uri.UnescapeDataString(s.StartsWith("//") ? s.Substring(2) : s);
                 }
             }
-            if (this.mScheme == "" && s.StartsWith("/"))
+            Match root = smRootPattern.Match(s);
+            if (this.mScheme == "" && root.Success)
             {
-                String full = Path.GetFullPath(s).Replace('\\', '/');
-                s = (s.EndsWith("/") && !full.EndsWith("/")) ? full + "/" : full;
+                // By string rules alone, so that a part name such as "/docs/a.txt" gets no drive.
+                List<String> names = new List<String>();
+                foreach (String name in s.Substring(root.Length).Split('/'))
+                {
+                    if (name == "..")
+                    {
+                        if (names.Count > 0)
+                            names.RemoveAt(names.Count - 1);
+                    }
+                    else if (name != "." && name != "")
+                        names.Add(name);
+                }
+                s = root.Value + String.Join("/", names) + (s.EndsWith("/") && names.Count > 0 ? "/" : "");
             }
             this.mPath = s;
         }
@@ -141,7 +156,7 @@ namespace TELTATRO.CoreKit
 
         public Boolean IsRelative
         {
-            get { return this.mScheme == "" && !this.mPath.StartsWith("/"); }
+            get { return this.mScheme == "" && !smRootPattern.IsMatch(this.mPath); }
         }
 
         public Boolean IsZipFile
