@@ -48,8 +48,8 @@ namespace TELTATRO.CoreKit
     public class Url : IUrl
     {
         private static readonly Regex smSchemePattern = new Regex("^([A-Za-z][A-Za-z0-9+.-]+):(.*)$");
-        // The root of an absolute path, on every machine: "//" of a network share, "/", or a drive.
-        private static readonly Regex smRootPattern = new Regex("^(//|/|[A-Za-z]:/)");
+        // The root of an absolute path, on every machine: "/" or a drive.
+        private static readonly Regex smRootPattern = new Regex("^(/|[A-Za-z]:/)");
 
         private String mScheme = "";
         private String mPath = "";
