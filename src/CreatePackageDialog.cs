@@ -118,6 +118,10 @@ namespace TELTATRO.FilePackageKit{
 		protected bool CreatePackage(IUrl targetUrl){
 			FilePackageCreator.TargetUrl = targetUrl;
 			FilePackageCreator.ExecContext = ExecContext;
+			// Copies run before moves, so a file listed in both dictionaries is copied first
+			// and then moved away from its source.
+			FilePackageCreator.PreProcessFiles(FilePackageCreator.CopyFiles,true);
+			FilePackageCreator.PreProcessFiles(FilePackageCreator.MoveFiles,false);
 			
 			using(CreatePackageProgressDialog d = new CreatePackageProgressDialog()){
 				d.FilePackageCreator = FilePackageCreator;

@@ -18,9 +18,9 @@ namespace TELTATRO.FilePackageKit
             {
                 tDialog.Editor = e;
                 tDialog.Package = url;
-                // Only an explicit Cancel counts as failure; any other dialog result, including
-                // one the dialog itself sets on error, reports success.
-                return tDialog.Run(e) != System.Windows.Forms.DialogResult.Cancel;
+                // Only OK counts as success; Cancel, or any result the dialog sets on error,
+                // reports failure.
+                return tDialog.Run(e) == System.Windows.Forms.DialogResult.OK;
             }
         }
         #endregion

@@ -194,6 +194,9 @@ namespace TELTATRO.FilePackageKit
 
             FileSystem.Shared.CreateDirectory(url.ToFolder());
             this.mPackage = Package.Open(url.ToFileSystemPath(), FileMode.CreateNew);
+            // The modes that Package.Open used, kept for ReopenInternal as Load keeps its own.
+            this.mFileAccess = FileAccess.ReadWrite;
+            this.mFileShare = FileShare.None;
             this.mSourceUrl = url;
             // The load time is recorded from the file just created. IsUpToDate compares against
             // it, so a freshly created package counts as current.
@@ -257,8 +260,8 @@ namespace TELTATRO.FilePackageKit
             }
 
             // This opens without an explicit FileShare, so the default for Package.Open applies.
-            // It also ignores the access mode stored by Load, so ReopenInternal afterwards still
-            // uses the mode from the last Load.
+            // It also ignores the access mode stored by Load or Create, so ReopenInternal
+            // afterwards still uses the mode from the last Load or Create.
             this.mPackage = System.IO.Packaging.Package.Open(
                 this.mSourceUrl.ToFileSystemPath(),
                 FileMode.Open,
@@ -313,9 +316,8 @@ namespace TELTATRO.FilePackageKit
         }
 
         /// <summary>
-        /// Requires an earlier Load (or Create followed by Load) so that the source url and the
-        /// stored access and share modes are set. For a package created with Create, the fields
-        /// still hold their defaults.
+        /// Requires an earlier Load or Create so that the source url and the stored access and
+        /// share modes are set.
         /// </summary>
         public void ReopenInternal()
         {
@@ -633,7 +635,10 @@ namespace TELTATRO.FilePackageKit
             if (fsource.InfoDocument == null) return;
             foreach (var file in fsource.InfoDocument.BaggageFiles)
             {
-                this.AddBaggageFile(file, source.GetStream(file));
+                using (Stream stream = source.GetStream(file))
+                {
+                    this.AddBaggageFile(file, stream);
+                }
             }
         }
 
@@ -1004,9 +1009,8 @@ namespace TELTATRO.FilePackageKit
                 try
                 {
                     var archive = typeof(ZipPackage).GetField("_zipArchive", binding).GetValue(this.mPackage);
-                    // The lookup uses the full url rather than the split relative path that the
-                    // part lookup used.
-                    var zipFile = archive.GetType().GetMethod("GetFile", binding).Invoke(archive, new Object[]{url.ToString()});
+                    // The lookup uses the same split relative path as the part lookup.
+                    var zipFile = archive.GetType().GetMethod("GetFile", binding).Invoke(archive, new Object[]{rel.ToString()});
                     Stream s = (Stream)zipFile.GetType().GetMethod("GetStream", binding).Invoke(zipFile, new Object[]{mode, access});
                     s.Position = 0;
                     return s;
@@ -1051,7 +1055,7 @@ namespace TELTATRO.FilePackageKit
                 try
                 {
                     var archive = typeof(ZipPackage).GetField("_zipArchive", binding).GetValue(this.mPackage);
-                    var ret = archive.GetType().GetMethod("FileExists", binding).Invoke(archive, new Object[] { url.ToString() });
+                    var ret = archive.GetType().GetMethod("FileExists", binding).Invoke(archive, new Object[] { rel.ToString() });
                     return Value.GetBooleanValue(ret, false);
                 }
                 catch (Exception) // old zip package
@@ -1199,8 +1203,8 @@ namespace TELTATRO.FilePackageKit
             UrlList urls,
             List<System.Text.RegularExpressions.Regex> regs)
         {
-            // A package closed by CloseInternal is reopened with the last Load settings before it
-            // is listed.
+            // A package closed by CloseInternal is reopened with the last Load or Create settings
+            // before it is listed.
             if (this.mPackage == null)
                 this.ReopenInternal();
 

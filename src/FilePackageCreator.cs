@@ -114,16 +114,13 @@ namespace TELTATRO.FilePackageKit
 			using (CreatePackageDialog dlg = new CreatePackageDialog())
 			{
 				dlg.FilePackageCreator = this;
-				// Copies run before moves, so a file listed in both dictionaries is copied first
-				// and then moved away from its source.
-				PreProcessFiles(mCopyFiles, true);
-				PreProcessFiles(mMoveFiles, false);
-
+				// The dialog copies and moves the files once the user has confirmed the target,
+				// so nothing is relocated when it is cancelled.
 				return (dlg.Run(refw) != DialogResult.Cancel);
 			}
 		}
 
-		protected void PreProcessFiles(Dictionary<IUrl, IUrl> files, bool copying)
+		protected internal void PreProcessFiles(Dictionary<IUrl, IUrl> files, bool copying)
 		{
 			foreach (var item in files)
 			{
@@ -242,73 +239,82 @@ namespace TELTATRO.FilePackageKit
 			mPackage = new FilePackage();
 			mPackage.ReferenceFolder = this.BaseUrl;
 			mPackage.Create(mTargetUrl);
-			UrlList folders = new UrlList();
-			FileSystem fs = new FileSystem();
-			// Source control files are always excluded, in addition to the caller's pattern.
-			fs.SetExcludeFilter("*.scc");
-			fs.SetExcludeFilter2(mExcludeFilesPattern);
-			fs.ExecContext = this.ExecContext;
+			try
+			{
+				UrlList folders = new UrlList();
+				FileSystem fs = new FileSystem();
+				// Source control files are always excluded, in addition to the caller's pattern.
+				fs.SetExcludeFilter("*.scc");
+				fs.SetExcludeFilter2(mExcludeFilesPattern);
+				fs.ExecContext = this.ExecContext;
 
-			// if no additional root folders provided, just use the basefolder
-			if (mRootFolders.Count == 0)
-			{
-				folders = fs.CollectFolders(BaseUrl, "*", FileTreeOperation.Level1);
-				// include BaseUrl root (*.arp), otherwise will lead to not found file error later on
-				if (PackageExtension == "arp")
-					folders.Add((Url)BaseUrl);
-			}
-			else
-			{
-				foreach (string sub in mRootFolders)
+				// if no additional root folders provided, just use the basefolder
+				if (mRootFolders.Count == 0)
 				{
-					// Each root folder name is a subfolder of the base folder, not an absolute
-					// path.
-					folders.Add(BaseUrl.AddFolder(sub).ToUrl());
+					folders = fs.CollectFolders(BaseUrl, "*", FileTreeOperation.Level1);
+					// include BaseUrl root (*.arp), otherwise will lead to not found file error later on
+					if (PackageExtension == "arp")
+						folders.Add((Url)BaseUrl);
 				}
-			}
-
-			// One extra step is reserved for closing the package at the end.
-			this.ExecContext.SetProgress(0, folders.Count + 1);
-			int count = 0;
-
-			foreach (Url folder in folders)
-			{
-				this.ExecContext.ThrowOnAborted();
-				this.ExecContext.LogStandard(S.Get(45, "Collecting files in {0}..."), folder.Name);
-				UrlList files = fs.CollectFiles(folder, "*", FileTreeOperation.Level0);
-
-				// add file for packaging if only 1 root folder provided -> file package
-				if (count == 0 && PackageExtension != "arp")
-					files.Add(SourceUrl.ToUrl());
-
-				count++;
-				// The inner maximum counts every collected file, while only files that pass the
-				// hidden check advance the progress.
-				this.ExecContext.SetProgress2(0, files.Count);
-				
-				foreach (Url file in files)
+				else
 				{
-					if (mIncludeHiddenFiles || !fs.IsHidden(file))
+					foreach (string sub in mRootFolders)
 					{
-						this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), file.Name);
-						mPackage.AddFile(file);
-						this.ExecContext.IncProgress2(1);
+						// Each root folder name is a subfolder of the base folder, not an absolute
+						// path.
+						folders.Add(BaseUrl.AddFolder(sub).ToUrl());
 					}
 				}
+
+				// One extra step is reserved for closing the package at the end.
+				this.ExecContext.SetProgress(0, folders.Count + 1);
+				int count = 0;
+
+				foreach (Url folder in folders)
+				{
+					this.ExecContext.ThrowOnAborted();
+					this.ExecContext.LogStandard(S.Get(45, "Collecting files in {0}..."), folder.Name);
+					UrlList files = fs.CollectFiles(folder, "*", FileTreeOperation.Level0);
+
+					// add file for packaging if only 1 root folder provided -> file package
+					if (count == 0 && PackageExtension != "arp")
+						files.Add(SourceUrl.ToUrl());
+
+					count++;
+					// The inner maximum counts every collected file, while only files that pass the
+					// hidden check advance the progress.
+					this.ExecContext.SetProgress2(0, files.Count);
 				
+					foreach (Url file in files)
+					{
+						if (mIncludeHiddenFiles || !fs.IsHidden(file))
+						{
+							this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), file.Name);
+							mPackage.AddFile(file);
+							this.ExecContext.IncProgress2(1);
+						}
+					}
+				
+					this.ExecContext.IncProgress(1);
+				}
+
+				// with no folder beside it, the document is packaged alone
+				if (count == 0 && PackageExtension != "arp")
+				{
+					this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), SourceUrl.Name);
+					mPackage.AddFile(SourceUrl);
+				}
+			
+				this.ExecContext.LogStandard(S.Get(47, "Closing package {0}..."), mTargetUrl.Name);
+				mPackage.Close();
 				this.ExecContext.IncProgress(1);
 			}
-
-			// with no folder beside it, the document is packaged alone
-			if (count == 0 && PackageExtension != "arp")
+			catch
 			{
-				this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), SourceUrl.Name);
-				mPackage.AddFile(SourceUrl);
+				// after a failure or an abort the package is closed too, so its file is not held open
+				mPackage.Close();
+				throw;
 			}
-			
-			this.ExecContext.LogStandard(S.Get(47, "Closing package {0}..."), mTargetUrl.Name);
-			mPackage.Close();
-			this.ExecContext.IncProgress(1);
 		}
 	}
 }

@@ -61,8 +61,8 @@ namespace TELTATRO.FilePackageKit
         {
             get
             {
-                // Null until SourceUrl is set or assigned by the caller, so callers must handle a
-                // null base folder for unsaved documents.
+                // Null until SourceUrl is set by the caller or by Load(url), so callers must
+                // handle a null base folder for unsaved documents.
                 if (this.mSourceUrl == null)
                     return null;
                 else
@@ -89,6 +89,8 @@ namespace TELTATRO.FilePackageKit
             // no longer belong to the loaded data.
             this.mDocument = new XmlDocument();
             XmlDocumentWrapper.Load(this.mDocument, url);
+            // Save writes back to where the document was loaded from.
+            this.mSourceUrl = url;
             // The in-memory lists are rebuilt from the XML here; edits made to the lists before
             // Load are discarded.
             this.Cache();

@@ -95,10 +95,13 @@ namespace TELTATRO.FilePackageKit
             FilePackage p = this.AllocPackage(package);
             p.CreateMemory(package);
 
-            // Checked after CreateMemory, so the package is already created when the duplicate
-            // exception is thrown.
+            // Checked after CreateMemory, so the package already created is disposed before the
+            // duplicate exception is thrown.
             if (this.mMemoryPackages.ContainsKey(p.SourceUrl))
+            {
+                p.Dispose();
                 throw new Exception(String.Format(S.Get(1, "Memory Package already open: {0}"), p.SourceUrl.ToString()));
+            }
             this.mMemoryPackages[p.SourceUrl] = p;
             p.Global = true;
             p.OpenCount++;

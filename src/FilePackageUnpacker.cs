@@ -138,11 +138,17 @@ namespace TELTATRO.FilePackageKit
             this.mPackage.LoadReadOnly(this.mSourceUrl);
             this.ExecContext.IncProgress(1);
 
-            this.mPackage.Unpack(this.mTargetUrl);
+            try
+            {
+                this.mPackage.Unpack(this.mTargetUrl);
 
-            this.ExecContext.IncProgress(1);
-
-            this.mPackage.Close();
+                this.ExecContext.IncProgress(1);
+            }
+            finally
+            {
+                // closed after a failure or an abort too, so the package file is not held open
+                this.mPackage.Close();
+            }
 
             this.ExecContext.LogStandard(S.Get(5, "Done"));
         }

@@ -32,11 +32,14 @@ namespace TELTATRO.FilePackageKit.Tests
             TestEditor editor = new TestEditor();
             editor.Document = this.mDir.Write("doc.htm", "<doc/>");
             String[] log = null;
+            Boolean saveLog = false;
             Boolean archived = User.Drive(() => new FileArchiveCreator().RunDialog(editor, this.mDir.Url("doc.htm/doc.fpk")),
-                f => f is SaveToFileArchiveProgressDialog && User.Button(f, "mCancel").Text == "Close" ? (Action)(() => log = User.Log(f, "Output")) : null,
+                f => f is SaveToFileArchiveProgressDialog && User.Button(f, "mCancel").Text == "Close"
+                    ? (Action)(() => { log = User.Log(f, "Output"); saveLog = User.Button(f, "mSaveLog").Enabled; }) : null,
                 User.Click<SaveToFileArchiveProgressDialog>("mCancel"));
             Assert.False(archived);
             Assert.Equal("Failed to create single file archive.", log.Last());
+            Assert.True(saveLog);
         }
     }
 }

@@ -109,13 +109,17 @@ namespace TELTATRO.FilePackageKit.Tests
         {
             FilePackageCreator creator = this.Creator("g/doc.htm");
             IUrl target = this.mDir.Write("g.fpk", "old");
+            this.mDir.Write("g/b.txt", "b");
+            creator.MoveFiles[new Url("b.txt")] = new Url("kept/b.txt");
+            Assert.False(User.Drive(() => creator.RunDialog(null), User.Click<CreatePackageDialog>("mCancel")));
+            Assert.True(File.Exists(this.mDir.Path("g/b.txt")));
             Func<String, Func<System.Windows.Forms.Form, Action>> type = text =>
                 f => f is CreatePackageDialog ? (Action)(() => f.Controls.Find("mTarget", true)[0].Text = text) : null;
             Assert.True(User.Drive(() => creator.RunDialog(null),
                 type("relative.fpk"), User.Click<CreatePackageDialog>("mOK"), User.Answer("OK"),
                 type(target.ToFileSystemPath()), User.Click<CreatePackageDialog>("mOK"), User.Answer("No"),
                 User.Click<CreatePackageDialog>("mOK"), User.Answer("Yes")));
-            Assert.Equal(new String[] { "/doc.htm" }, Parts(target));
+            Assert.Equal(new String[] { "/doc.htm", "/kept/b.txt" }, Parts(target));
         }
 
         [Fact]

@@ -174,6 +174,12 @@ namespace TELTATRO.FilePackageKit.Tests
             Assert.False(back.ContentFiles.ContainsKey(new Url("other.htm")));
             Assert.False(p.DoesFileExist(new Url("other.htm")));
             Assert.Equal("topic.htm", back.AcceptedFiles.Single().ToString());
+
+            FilePackageInfoDocument loaded = new FilePackageInfoDocument();
+            loaded.Load(url.AddZipFile("_Meta.xml"));
+            loaded.Author = "Bob";
+            loaded.Save();
+            Assert.Contains("Author=\"Bob\"", Read(p, "_Meta.xml"));
             p.Close();
         }
 
