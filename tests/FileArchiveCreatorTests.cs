@@ -31,15 +31,13 @@ namespace TELTATRO.FilePackageKit.Tests
         {
             TestEditor editor = new TestEditor();
             editor.Document = this.mDir.Write("doc.htm", "<doc/>");
-            String[] log = null;
-            Boolean saveLog = false;
+            User.Finish finish = new User.Finish();
             Boolean archived = User.Drive(() => new FileArchiveCreator().RunDialog(editor, this.mDir.Url("doc.htm/doc.fpk")),
-                f => f is SaveToFileArchiveProgressDialog && User.Button(f, "mCancel").Text == "Close"
-                    ? (Action)(() => { log = User.Log(f, "Output"); saveLog = User.Button(f, "mSaveLog").Enabled; }) : null,
+                User.Finished<SaveToFileArchiveProgressDialog>(finish),
                 User.Click<SaveToFileArchiveProgressDialog>("mCancel"));
             Assert.False(archived);
-            Assert.Equal("Failed to create single file archive.", log.Last());
-            Assert.True(saveLog);
+            Assert.Equal("Failed to create single file archive.", finish.Log.Last());
+            Assert.True(finish.SaveLog);
         }
     }
 }

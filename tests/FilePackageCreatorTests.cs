@@ -126,15 +126,13 @@ namespace TELTATRO.FilePackageKit.Tests
         public void FailedPackingKeepsTheProgressDialogOpenAndCloseCancels()
         {
             FilePackageCreator creator = this.Creator("e/doc.htm");
-            String[] log = null;
-            Boolean saveLog = false;
+            User.Finish finish = new User.Finish();
             Boolean created = User.Drive(() => creator.CreatePackage(this.mDir.Url("e/doc.htm/e.fpk"), (System.Windows.Forms.Control)null),
-                f => f is CreatePackageProgressDialog && User.Button(f, "mCancel").Text == "Close"
-                    ? (Action)(() => { log = User.Log(f, "Output"); saveLog = User.Button(f, "mSaveLog").Enabled; }) : null,
+                User.Finished<CreatePackageProgressDialog>(finish),
                 User.Click<CreatePackageProgressDialog>("mCancel"));
             Assert.False(created);
-            Assert.Equal("Failed to create package.", log.Last());
-            Assert.True(saveLog);
+            Assert.Equal("Failed to create package.", finish.Log.Last());
+            Assert.True(finish.SaveLog);
         }
     }
 }

@@ -72,18 +72,16 @@ namespace TELTATRO.FilePackageKit.Tests
             unpacker.TargetUrl = this.mDir.Url("out/not");
             Assert.ThrowsAny<Exception>(() => unpacker.Run());
 
-            String[] log = null;
-            Boolean saveLog = false;
+            User.Finish finish = new User.Finish();
             Boolean unpacked = User.Drive(() => unpacker.RunDialog(new TestEditor()),
                 f => f is UnpackDialog ? (Action)(() => f.Controls.Find("mTarget", true)[0].Text = this.mDir.Path("out2")) : null,
                 User.Click<UnpackDialog>("mOK"),
-                f => f is UnpackProgressDialog && User.Button(f, "mCancel").Text == "Close"
-                    ? (Action)(() => { log = User.Log(f, "Output"); saveLog = User.Button(f, "mSaveLog").Enabled; }) : null,
+                User.Finished<UnpackProgressDialog>(finish),
                 User.Click<UnpackProgressDialog>("mCancel"),
                 User.Click<UnpackDialog>("mCancel"));
             Assert.False(unpacked);
-            Assert.Equal("Failed to unpack package.", log.Last());
-            Assert.True(saveLog);
+            Assert.Equal("Failed to unpack package.", finish.Log.Last());
+            Assert.True(finish.SaveLog);
         }
     }
 }

@@ -152,6 +152,25 @@ namespace TELTATRO.FilePackageKit.Tests
         }
 
         /// <summary>
+        /// What a progress dialog shows once its task has ended.
+        /// </summary>
+        public class Finish
+        {
+            public String[] Log;
+            public Boolean SaveLog;
+        }
+
+        /// <summary>
+        /// Once the T's task has ended (Cancel has become Close), keeps its Output page and whether
+        /// Save Log is enabled.
+        /// </summary>
+        public static Func<Form, Action> Finished<T>(Finish into) where T : Form
+        {
+            return form => form is T && Button(form, "mCancel").Text == "Close"
+                ? (Action)(() => { into.Log = Log(form, "Output"); into.SaveLog = Button(form, "mSaveLog").Enabled; }) : null;
+        }
+
+        /// <summary>
         /// The lines of a progress dialog's log page.
         /// </summary>
         public static String[] Log(Form form, String page)
