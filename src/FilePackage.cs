@@ -374,7 +374,7 @@ namespace TELTATRO.FilePackageKit
         {
             var parts = this.mPackage.GetParts();
 
-            ExecContext.LogStandard(S.Get(42, "Counting parts..."), new Object[]{});
+            ExecContext.LogStandard(LocalizedStrings.Get(42, "Counting parts..."), new Object[]{});
 
             int count = 0;
             // The parts collection is walked once only to count it, so progress can be sized
@@ -403,7 +403,7 @@ namespace TELTATRO.FilePackageKit
                     }
                 }
                 IUrl file = folder.AddFile(part.Uri.ToString());
-                ExecContext.LogStandard(S.Get(43, "Unpacking {0}"), new Object[]{file.ToFileSystemPath()});
+                ExecContext.LogStandard(LocalizedStrings.Get(43, "Unpacking {0}"), new Object[]{file.ToFileSystemPath()});
                 FileSystem.Shared.CreateDirectory(file.ToFolder());
 
                 FileSystem.Shared.WriteToDisk(part.GetStream(), file);
@@ -454,7 +454,7 @@ namespace TELTATRO.FilePackageKit
                     }
                 }
                 IUrl file = folder.AddFile(part.Uri.ToString());
-                ExecContext.LogStandard(S.Get(43, "Unpacking {0}"), new Object[]{file.ToFileSystemPath()});
+                ExecContext.LogStandard(LocalizedStrings.Get(43, "Unpacking {0}"), new Object[]{file.ToFileSystemPath()});
                 FileSystem.Shared.CreateDirectory(file.ToFolder());
 
                 FileSystem.Shared.WriteToDisk(part.GetStream(), file);
@@ -688,7 +688,7 @@ namespace TELTATRO.FilePackageKit
             if (fsPath.IndexOfAny(illchars.ToCharArray()) >= 0)
             {
                 throw new ArgumentException(String.Format(
-                    S.Get(9, "Illegal filename: {0}\n\nFilenames cannot contain any of these characters: {1}"),
+                    LocalizedStrings.Get(9, "Illegal filename: {0}\n\nFilenames cannot contain any of these characters: {1}"),
                     fsPath,
                     illchars));
             }

@@ -181,7 +181,7 @@ namespace TELTATRO.FilePackageKit
 				using (ThreadProgressDialog tpDlg = new ThreadProgressDialog())
 				{
 					tpDlg.InitLocalizedStrings();
-					tpDlg.Text = S.Get(49, "Processing Files...");
+					tpDlg.Text = LocalizedStrings.Get(49, "Processing Files...");
 					tpDlg.DelayVisibility = true;
 					tpDlg.BackgroundJob += delegate(object sender, EventArgs e)
 						{
@@ -273,7 +273,7 @@ namespace TELTATRO.FilePackageKit
 				foreach (Url folder in folders)
 				{
 					this.ExecContext.ThrowOnAborted();
-					this.ExecContext.LogStandard(S.Get(45, "Collecting files in {0}..."), folder.Name);
+					this.ExecContext.LogStandard(LocalizedStrings.Get(45, "Collecting files in {0}..."), folder.Name);
 					UrlList files = fs.CollectFiles(folder, "*", FileTreeOperation.Level0);
 
 					// add file for packaging if only 1 root folder provided -> file package
@@ -289,7 +289,7 @@ namespace TELTATRO.FilePackageKit
 					{
 						if (mIncludeHiddenFiles || !fs.IsHidden(file))
 						{
-							this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), file.Name);
+							this.ExecContext.LogStandard(LocalizedStrings.Get(46, "Packaging {0}..."), file.Name);
 							mPackage.AddFile(file);
 							this.ExecContext.IncProgress2(1);
 						}
@@ -301,11 +301,11 @@ namespace TELTATRO.FilePackageKit
 				// with no folder beside it, the document is packaged alone
 				if (count == 0 && PackageExtension != "arp")
 				{
-					this.ExecContext.LogStandard(S.Get(46, "Packaging {0}..."), SourceUrl.Name);
+					this.ExecContext.LogStandard(LocalizedStrings.Get(46, "Packaging {0}..."), SourceUrl.Name);
 					mPackage.AddFile(SourceUrl);
 				}
 			
-				this.ExecContext.LogStandard(S.Get(47, "Closing package {0}..."), mTargetUrl.Name);
+				this.ExecContext.LogStandard(LocalizedStrings.Get(47, "Closing package {0}..."), mTargetUrl.Name);
 				mPackage.Close();
 				this.ExecContext.IncProgress(1);
 			}

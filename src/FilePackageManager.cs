@@ -100,7 +100,7 @@ namespace TELTATRO.FilePackageKit
             if (this.mMemoryPackages.ContainsKey(p.SourceUrl))
             {
                 p.Dispose();
-                throw new Exception(String.Format(S.Get(1, "Memory Package already open: {0}"), p.SourceUrl.ToString()));
+                throw new Exception(String.Format(LocalizedStrings.Get(1, "Memory Package already open: {0}"), p.SourceUrl.ToString()));
             }
             this.mMemoryPackages[p.SourceUrl] = p;
             p.Global = true;
@@ -113,7 +113,7 @@ namespace TELTATRO.FilePackageKit
             FilePackage tPackage = (FilePackage)p;
 
             if (this.mMemoryPackages.ContainsKey(tPackage.SourceUrl))
-                throw new Exception(String.Format(S.Get(1, "Memory Package already open: {0}"), tPackage.SourceUrl.ToString()));
+                throw new Exception(String.Format(LocalizedStrings.Get(1, "Memory Package already open: {0}"), tPackage.SourceUrl.ToString()));
             this.mMemoryPackages[tPackage.SourceUrl] = tPackage;
             tPackage.Global = true;
             tPackage.OpenCount++;
@@ -187,7 +187,7 @@ namespace TELTATRO.FilePackageKit
             else if (this.mPackages.ContainsKey(package.SourceUrl))
                 this.mPackages.Remove(package.SourceUrl);
             else
-                throw new Exception(S.Get(44, "Close Package: Missing Package"));
+                throw new Exception(LocalizedStrings.Get(44, "Close Package: Missing Package"));
             package.Dispose();
         }
         public void ClosePackage(IUrl package)
@@ -197,7 +197,7 @@ namespace TELTATRO.FilePackageKit
             FilePackage p;
             // Falls back to the memory table, so this overload closes either kind of package.
             if (!this.mPackages.TryGetValue(package, out p) && !this.mMemoryPackages.TryGetValue(package, out p))
-                throw new ArgumentException(S.Get(3, "Package not open: ") + package.ToFileSystemPath());
+                throw new ArgumentException(LocalizedStrings.Get(3, "Package not open: ") + package.ToFileSystemPath());
             this.ClosePackage(p);
         }
         #endregion

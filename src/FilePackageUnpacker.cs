@@ -132,7 +132,7 @@ namespace TELTATRO.FilePackageKit
             this.ExecContext.SetProgress(0, 2);
 
             // open package
-            this.ExecContext.LogStandard(S.Get(4, "Opening package..."));
+            this.ExecContext.LogStandard(LocalizedStrings.Get(4, "Opening package..."));
             // The package is opened read-only and directly, not through FilePackageManager, so it
             // is not registered as open.
             this.mPackage.LoadReadOnly(this.mSourceUrl);
@@ -150,7 +150,7 @@ namespace TELTATRO.FilePackageKit
                 this.mPackage.Close();
             }
 
-            this.ExecContext.LogStandard(S.Get(5, "Done"));
+            this.ExecContext.LogStandard(LocalizedStrings.Get(5, "Done"));
         }
         #endregion
     }
