@@ -37,7 +37,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override IOutputControl OutputControl {
             get {
-                return mOutputBox as IOutputControl;
+                return mOutputBox;
             }
         }
 
@@ -47,7 +47,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override System.Windows.Forms.ProgressBar ProgressBar {
             get {
-                return mProgress as System.Windows.Forms.ProgressBar;
+                return mProgress;
             }
         }
 
@@ -59,7 +59,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override System.Windows.Forms.ProgressBar ProgressBar2 {
             get {
-                return mProgress2 as System.Windows.Forms.ProgressBar;
+                return mProgress2;
             }
         }
         #endregion

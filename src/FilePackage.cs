@@ -840,9 +840,7 @@ namespace TELTATRO.FilePackageKit
                 return null;
             }
 
-            var type = "data/data";
-
-            var part = this.mPackage.CreatePart(partUri, type, CompressionOption.Maximum);
+            var part = this.mPackage.CreatePart(partUri, "data/data", CompressionOption.Maximum);
 
             using (System.IO.Stream s = part.GetStream())
             {
@@ -1105,10 +1103,10 @@ namespace TELTATRO.FilePackageKit
                     out IUrl zipFolder);
             }
 
-            this.AcceptFile1(rel);
+            this.AcceptRelativeFile(rel);
         }
 
-        private void AcceptFile1(
+        private void AcceptRelativeFile(
             IUrl rel)
         {
             if (this.InfoDocument != null)

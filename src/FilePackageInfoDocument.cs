@@ -224,28 +224,28 @@ namespace TELTATRO.FilePackageKit
             get { return XmlNodeWrapper.GetAttributeString(this.Root, "Category1", null); }
             // Categories are written through the object overload of SetAttribute, unlike the
             // string properties above.
-            set { XmlNodeWrapper.SetAttribute(this.Root, "Category1", (object)value); }
+            set { XmlNodeWrapper.SetAttribute(this.Root, "Category1", value); }
         }
         public string Category2
         {
             get { return XmlNodeWrapper.GetAttributeString(this.Root, "Category2", null); }
-            set { XmlNodeWrapper.SetAttribute(this.Root, "Category2", (object)value); }
+            set { XmlNodeWrapper.SetAttribute(this.Root, "Category2", value); }
         }
         public string Category3
         {
             get { return XmlNodeWrapper.GetAttributeString(this.Root, "Category3", null); }
-            set { XmlNodeWrapper.SetAttribute(this.Root, "Category3", (object)value); }
+            set { XmlNodeWrapper.SetAttribute(this.Root, "Category3", value); }
         }
         public string ConditionalExpression
         {
             // Reads return an empty string instead of null when the attribute is absent.
             get { return XmlNodeWrapper.GetAttributeString(this.Root, "ConditionalExpression", string.Empty); }
-            set { XmlNodeWrapper.SetAttribute(this.Root, "ConditionalExpression", (object)value); }
+            set { XmlNodeWrapper.SetAttribute(this.Root, "ConditionalExpression", value); }
         }
         public string VariableTarget
         {
             get { return XmlNodeWrapper.GetAttributeString(this.Root, "VariableTarget", string.Empty); }
-            set { XmlNodeWrapper.SetAttribute(this.Root, "VariableTarget", (object)value); }
+            set { XmlNodeWrapper.SetAttribute(this.Root, "VariableTarget", value); }
         }
         #endregion
 

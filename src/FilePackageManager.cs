@@ -74,11 +74,10 @@ namespace TELTATRO.FilePackageKit
                 Url url = new Url("app:TELTATRO.EpubKit.dll");
                 if (url.DoesFileExist())
                 {
-                    String name = "TELTATRO.EpubKit.EpubPackage";
                     Assembly assembly = Assembly.LoadFrom(url.ToFileSystemPath());
                     // Requires the EpubKit type to derive from FilePackage and have a public
                     // parameterless constructor, or this cast or lookup throws.
-                    p = (FilePackage)assembly.GetType(name).GetConstructor(new Type[0]).Invoke(new object[0]);
+                    p = (FilePackage)assembly.GetType("TELTATRO.EpubKit.EpubPackage").GetConstructor(new Type[0]).Invoke(new object[0]);
                 }
             }
 
@@ -127,13 +126,11 @@ namespace TELTATRO.FilePackageKit
             // exclusively so no other process can change them meanwhile.
             if (FileSystem.Shared.IsReadOnly(package))
             {
-                IFilePackage p = this.OpenPackage(package, FileAccess.Read, FileShare.Read);
-                return p;
+                return this.OpenPackage(package, FileAccess.Read, FileShare.Read);
             }
             else
             {
-                IFilePackage p = this.OpenPackage(package, FileAccess.ReadWrite, FileShare.None);
-                return p;
+                return this.OpenPackage(package, FileAccess.ReadWrite, FileShare.None);
             }
         }
         public IFilePackage OpenPackage(IUrl package, FileAccess access, FileShare share)

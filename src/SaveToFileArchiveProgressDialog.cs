@@ -63,7 +63,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override IOutputControl OutputControl {
             get {
-                return mOutputBox as IOutputControl;
+                return mOutputBox;
             }
         }
 
@@ -73,7 +73,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override System.Windows.Forms.ProgressBar ProgressBar {
             get {
-                return mProgress as System.Windows.Forms.ProgressBar;
+                return mProgress;
             }
         }
         
@@ -86,7 +86,7 @@ namespace TELTATRO.FilePackageKit {
         /// </summary>
         public override System.Windows.Forms.ProgressBar ProgressBar2 {
             get {
-                return mProgress2 as System.Windows.Forms.ProgressBar;
+                return mProgress2;
             }
         }
         #endregion
