@@ -146,19 +146,19 @@ namespace TELTATRO.FilePackageKit
 
 		public IUrl CreateTemporaryPackage(Control refw)
 		{
-			IUrl tempance = Url.GenerateTemporary(PackageExtension);
-			this.TargetUrl = tempance;
+			IUrl temporaryUrl = Url.GenerateTemporary(PackageExtension);
+			this.TargetUrl = temporaryUrl;
 
 			// if targetUrl not existent, use this under protest
-			var tentatively = tempance.ToUrl();
+			var tentativeUrl = temporaryUrl.ToUrl();
 			// Keeps the temporary folder but gives the package the source document's file name, so
 			// the package carries the document's name when that path is free.
-			tentatively.SetFileName(SourceUrl.GetFileName());
+			tentativeUrl.SetFileName(SourceUrl.GetFileName());
 
 			// If a file with that name already exists, the generated temporary name is kept
 			// instead.
-			if (!tentatively.DoesFileExist())
-				this.TargetUrl = tentatively;
+			if (!tentativeUrl.DoesFileExist())
+				this.TargetUrl = tentativeUrl;
 
 			using (CreatePackageProgressDialog dlg = new CreatePackageProgressDialog())
 			{

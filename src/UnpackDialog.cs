@@ -115,11 +115,11 @@ namespace TELTATRO.FilePackageKit {
         protected override void OnValidateInput(CancelEventArgs e) {
             if (!PreviewMode) {
                 // Validate folder
-                IUrl errorFolder = new Url(mTarget.Text, mName.Text);
+                IUrl targetFolder = new Url(mTarget.Text, mName.Text);
                 // A relative path is rejected and focus returns to the target box, because the
                 // user can fix it there or with Browse.
-                if (errorFolder.IsRelative) {
-                    UA.Format(LocalizedStrings.Get(13, "The folder \"{0}\" is not a valid full path.\n\nClick Browse or enter a full path."), errorFolder.ToFileSystemPath());
+                if (targetFolder.IsRelative) {
+                    UA.Format(LocalizedStrings.Get(13, "The folder \"{0}\" is not a valid full path.\n\nClick Browse or enter a full path."), targetFolder.ToFileSystemPath());
                     UA.ReportException();
                     mTarget.Focus();
                     e.Cancel = true;
@@ -128,8 +128,8 @@ namespace TELTATRO.FilePackageKit {
 
                 // Unpacking never goes into an existing folder. The error is shown at the name
                 // field, since choosing another name resolves it.
-                if (errorFolder.DoesDirectoryExist()) {
-                    UA.Format(LocalizedStrings.Get(14, "The folder \"{0}\" already exists."), errorFolder.ToFileSystemPath());
+                if (targetFolder.DoesDirectoryExist()) {
+                    UA.Format(LocalizedStrings.Get(14, "The folder \"{0}\" already exists."), targetFolder.ToFileSystemPath());
                     UA.ReportException();
                     ShowValidationError(mName);
                     e.Cancel = true;
@@ -138,7 +138,7 @@ namespace TELTATRO.FilePackageKit {
 
                 // Unpacking runs as part of validation. If it is cancelled, this dialog stays open
                 // with its inputs unchanged.
-                if (!Unpack(errorFolder)) {
+                if (!Unpack(targetFolder)) {
                     e.Cancel = true;
                     return;
                 }
