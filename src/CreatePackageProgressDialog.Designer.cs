@@ -4,7 +4,6 @@ using System.ComponentModel;
 
 using TELTATRO.CoreKit;
 using TELTATRO.AppKit;
-using FP = TELTATRO.FilePackageKit;
 namespace TELTATRO.FilePackageKit {
     public partial class CreatePackageProgressDialog : TELTATRO.AppKit.Dialog
     {

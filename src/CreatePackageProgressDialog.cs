@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using FP = TELTATRO.FilePackageKit;
 using TELTATRO.CoreKit;
 using TELTATRO.XmlKit;
 using TELTATRO.AppKit;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using TELTATRO.CoreKit;
-using TELTATRO.FilePackageKit;
 
 namespace TELTATRO.FilePackageKit
 {

@@ -6,7 +6,6 @@ using TELTATRO;
 using TELTATRO.CoreKit;
 using TELTATRO.XmlKit;
 using TELTATRO.AppKit;
-using TELTATRO.FilePackageKit;
 
 namespace TELTATRO.FilePackageKit {
     /// <summary>
